@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using JalriVex.NormiumAutoCAD.Services;
 using Xunit;
 
@@ -43,6 +45,25 @@ public class AuthServiceTests(StandIn standIn)
         var notConfigured = await standIn.NewAuth(StandIn.NewFolder(), settings).LoginAsync(email, "password123");
         Assert.False(notConfigured.success);
         Assert.Equal("Сервер авторизации не настроен.", notConfigured.error);
+    }
+
+    [Fact]
+    public async Task UnreachableServerKeepsTheSignIn()
+    {
+        var (_, folder, email) = await standIn.SignedIn();
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var closedPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var settings = standIn.Settings();
+        settings.AuthApiBaseUrl = $"http://127.0.0.1:{closedPort}/api";
+
+        var auth = standIn.NewAuth(folder, settings);
+        Assert.False(await auth.RefreshAccessTokenAsync());
+        Assert.True(auth.IsAuthenticated);
+        var login = await auth.LoginAsync(email, "password123");
+        Assert.False(login.success);
+        Assert.StartsWith("Не удалось подключиться", login.error);
     }
 
     [Fact]

@@ -53,14 +53,19 @@ public class ChatClientTests(StandIn standIn)
         Assert.Contains("Войдите", error.Message);
     }
 
+    /// <summary>Saves the tokens with a stale access token, as a sign-in from days ago.</summary>
+    private static void WriteStale(string tokenFile, JObject tokens)
+    {
+        tokens["access_token"] = "stale";
+        File.WriteAllText(tokenFile, tokens.ToString());
+    }
+
     [Fact]
     public async Task StaleAccessTokenIsRefreshedAndRetried()
     {
         var (_, folder, _) = await standIn.SignedIn();
         var file = Path.Combine(folder, "auth_tokens.json");
-        var tokens = JObject.Parse(File.ReadAllText(file));
-        tokens["access_token"] = "stale";
-        File.WriteAllText(file, tokens.ToString());
+        WriteStale(file, JObject.Parse(File.ReadAllText(file)));
 
         var auth = standIn.NewAuth(folder);
         var result = await Ask(ChatClientFactory.Create(standIn.Settings(), auth), "Вопрос");
@@ -76,8 +81,7 @@ public class ChatClientTests(StandIn standIn)
         var file = Path.Combine(folder, "auth_tokens.json");
         var tokens = JObject.Parse(File.ReadAllText(file));
         await auth.LogoutAsync();
-        tokens["access_token"] = "stale";
-        File.WriteAllText(file, tokens.ToString());
+        WriteStale(file, tokens);
 
         var restored = standIn.NewAuth(folder);
         var signedOut = false;
@@ -86,6 +90,24 @@ public class ChatClientTests(StandIn standIn)
         Assert.Equal("Сессия истекла. Войдите в аккаунт заново.", error.Message);
         Assert.True(signedOut);
         Assert.False(File.Exists(file));
+    }
+
+    [Fact]
+    public async Task ServerErrorsBecomeErrorEvents()
+    {
+        var (auth, _, _) = await standIn.SignedIn();
+        var client = ChatClientFactory.Create(standIn.Settings(), auth);
+
+        var empty = Assert.Single((await Ask(client, " ")).Events);
+        Assert.True(empty.IsError);
+        Assert.Equal(400, empty.Status);
+
+        for (var i = 0; i < StandIn.MessageLimit; i++)
+            Assert.Null((await Ask(client, "Вопрос")).Events.FirstOrDefault(e => e.IsError));
+        var limit = Assert.Single((await Ask(client, "Ещё вопрос")).Events);
+        Assert.True(limit.IsError);
+        Assert.Equal(500, limit.Status);
+        Assert.Equal("Лимит сообщений исчерпан.", limit.Message);
     }
 
     [Fact]

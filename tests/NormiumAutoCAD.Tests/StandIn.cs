@@ -11,7 +11,7 @@ namespace NormiumAutoCAD.Tests;
 /// </summary>
 public sealed class StandIn : IAsyncLifetime
 {
-    public const int MessageLimit = 20;
+    public const int MessageLimit = 4;
 
     private WebApplication? _app;
 
