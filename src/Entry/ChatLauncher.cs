@@ -34,8 +34,7 @@ namespace JalriVex.NormiumAutoCAD.Entry
                 // Shared instances from the extension app are used when they are set. Otherwise
                 // the launcher loads settings or builds its own.
                 var settings = NormiumExtensionApp.Settings ?? PluginSettings.Load();
-                var httpClient = new HttpClient();
-                var auth = NormiumExtensionApp.AuthService ?? new AuthService(settings, httpClient);
+                var auth = NormiumExtensionApp.AuthService ?? new AuthService(settings, new HttpClient());
                 var store = new ProjectStore();
                 var payloadBuilder = new ChatPayloadBuilder();
                 var chatClient = ChatClientFactory.Create(settings, auth);

@@ -18,6 +18,7 @@ namespace JalriVex.NormiumAutoCAD.Services
         private int _percentUsed;
         private string _planName = "free";
         private DateTime _lastFetchTime = DateTime.MinValue;
+        private string? _lastToken;
         private readonly TimeSpan _cacheDuration = TimeSpan.FromSeconds(10);
 
         public int PercentUsed => _percentUsed;
@@ -43,10 +44,8 @@ namespace JalriVex.NormiumAutoCAD.Services
                 return false;
             }
 
-            // The cache check comes after the token check but ignores which token is passed. A
-            // different token within 10 seconds gets the previous user's values and a result of
-            // true.
-            if (DateTime.UtcNow - _lastFetchTime < _cacheDuration)
+            // The cache serves only the token it was fetched with; a different token fetches anew.
+            if (accessToken == _lastToken && DateTime.UtcNow - _lastFetchTime < _cacheDuration)
                 return true;
 
             if (!_settings.IsAuthConfigured)
@@ -85,6 +84,7 @@ namespace JalriVex.NormiumAutoCAD.Services
                 _percentUsed = json["percent_used"]?.Value<int>() ?? 0;
                 _planName = json["plan_name"]?.Value<string>() ?? "free";
                 _lastFetchTime = DateTime.UtcNow;
+                _lastToken = accessToken;
                 QuotaChanged?.Invoke(this, EventArgs.Empty);
                 return true;
             }

@@ -3,6 +3,8 @@ using JalriVex.NormiumAutoCAD.Api;
 using JalriVex.NormiumAutoCAD.Api.Dify;
 using JalriVex.NormiumAutoCAD.Dify;
 using JalriVex.NormiumAutoCAD.Services;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -128,6 +130,28 @@ public class ChatClientTests(StandIn standIn)
         var error = Assert.Single((await Ask(ChatClientFactory.Create(noChatApi, auth), "Вопрос")).Events);
         Assert.True(error.IsError);
         Assert.Equal(401, error.Status);
+    }
+
+    [Fact]
+    public async Task DifyAnswerStreamsPastTheRequestTimeout()
+    {
+        // A Dify server that pauses mid-answer for longer than the request timeout.
+        await using var slow = WebApplication.Create(new[] { "--urls", "http://127.0.0.1:0" });
+        slow.MapPost("/v1/chat-messages", async (HttpContext context) =>
+        {
+            context.Response.ContentType = "text/event-stream";
+            await context.Response.WriteAsync("data: {\"event\":\"message\",\"answer\":\"Начало\"}\n\n");
+            await context.Response.Body.FlushAsync();
+            await Task.Delay(1500);
+            await context.Response.WriteAsync("data: {\"event\":\"message\",\"answer\":\" и конец\"}\n\n");
+            await context.Response.WriteAsync("data: {\"event\":\"message_end\"}\n\n");
+        });
+        await slow.StartAsync();
+        var settings = new PluginSettings { DifyBaseUrl = slow.Urls.First() + "/v1", RequestTimeoutSeconds = 1 };
+
+        var result = await Ask(new DifyChatClient(settings), "Долгий ответ");
+        Assert.Equal("Начало и конец", result.Answer);
+        Assert.True(result.Events.Last().IsEnd);
     }
 
     [Fact]

@@ -24,8 +24,8 @@ namespace JalriVex.NormiumAutoCAD.Api.Dify
             // Every setting read below comes from this object, so a null must fail at construction
             // rather than on the first request.
             _settings = settings ?? throw new ArgumentNullException(nameof(settings));
-            // The timeout covers the whole request including the body, so a long streamed answer
-            // that exceeds RequestTimeoutSeconds is cut off mid-stream.
+            // The timeout covers the wait for the response headers; the streamed body is read after
+            // it, so a long answer is not cut off.
             _httpClient = new HttpClient
             {
                 Timeout = TimeSpan.FromSeconds(_settings.RequestTimeoutSeconds)
@@ -57,7 +57,9 @@ namespace JalriVex.NormiumAutoCAD.Api.Dify
             {
                 PluginLogger.Log("Dify request to " + EndpointUrl + ": " + jsonPayload);
 
-                using (var response = await _httpClient.PostAsync(EndpointUrl, content, cancellationToken))
+                // ResponseHeadersRead returns once headers arrive, so the body streams line by line.
+                using (var request = new HttpRequestMessage(HttpMethod.Post, EndpointUrl) { Content = content })
+                using (var response = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken))
                 {
                     // Non-success responses surface as a single "error" event rather than an
                     // exception, so callers handle failures in the same loop as answers.
