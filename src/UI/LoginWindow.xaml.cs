@@ -10,12 +10,12 @@ namespace JalriVex.NormiumAutoCAD.UI
 {
     public partial class LoginWindow : Window
     {
+        private readonly AuthService _authService;
+
         /// <summary>
         /// Set only by a successful sign-in, either directly or right after account creation; the
         /// caller reads it once the window closes.
         /// </summary>
-        private readonly AuthService _authService;
-
         public bool Success { get; private set; }
 
         public LoginWindow(AuthService authService)
